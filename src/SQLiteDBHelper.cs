@@ -159,8 +159,8 @@ namespace BelvoNia
                 SQLiteDataAdapter da = new SQLiteDataAdapter(command);
                 DataTable dt = new DataTable();
                 da.Fill(dt);
-                // The whole DataTable is returned as the object, not the value of its first cell.
-                return dt;
+                // The value of the first column of the first row, or null when no row comes back.
+                return dt.Rows.Count > 0 ? dt.Rows[0][0] : null;
             }
         }
 
@@ -329,8 +329,8 @@ namespace BelvoNia
 
         public bool InsertDataTab(string dbfilename, string password, int tabNo, string tabname)
         {
-            // TabNo is the caller's value, so a duplicate number breaks the primary key and the
-            // row is not added.
+            // TabNo is the caller's value, so a duplicate number breaks the primary key, the row
+            // is not added and false is returned.
             string sqlCommand = "INSERT INTO tabData(TabNo,TabName) values(@TabNo,@TabName)";
             SQLiteParameter[] parameters= {
                                       new SQLiteParameter("@TabNo",tabNo),
@@ -361,11 +361,10 @@ namespace BelvoNia
             }
             catch 
             {
+                return false;
             }
             finally
             {
-                // A failed insert is swallowed above, so true is returned whenever the open
-                // worked, whether or not the row was stored.
                 closeDB();
             }
             return true;
@@ -375,8 +374,7 @@ namespace BelvoNia
         {
             string sqlCommand = "INSERT INTO mainTable(id,TabName,Name,IDName,pass,pass2,discription,webaddress,addDate)"
                                     + " values(@id,@TabName,@Name,@IDname,@pass,@pass2,@discription,@webaddress,@addDate)";
-            // The id comes from itemNo, so a duplicate id fails the insert and that failure is
-            // silent below.
+            // The id comes from itemNo, so a duplicate id fails the insert and false is returned.
             SQLiteParameter[] parameters= {
                                               new SQLiteParameter("@id",itemNo),
                 new SQLiteParameter("@TabName",tabName),
@@ -412,6 +410,7 @@ namespace BelvoNia
             }
             catch 
             {
+                return false;
             }
             finally
             {
