@@ -75,6 +75,7 @@ namespace BelvoNia
             }
             catch
             {
+                closeDB();
                 return false;
             }
             return true;
@@ -236,9 +237,8 @@ namespace BelvoNia
                 }
                 catch
                 {
-                    // A read failure returns null without calling closeDB, leaving the static
-                    // connection set.
-                    return null;
+                    // A read failure returns null, after the connection is closed below.
+                    tabList = null;
                 }
             }
             closeDB();
@@ -284,7 +284,7 @@ namespace BelvoNia
                     }
                     catch
                     {
-                        return null;
+                        tabList = null;
                     }
                 }
             }
