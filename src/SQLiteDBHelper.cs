@@ -256,7 +256,7 @@ namespace BelvoNia
 
             String maintableListSql = "select * from mainTable where TabName=@TabName";
 
-            List<string[]> tabList = new List<string[]>();
+            List<string[]> maintableList = new List<string[]>();
             using (SQLiteCommand sqlCommand = new SQLiteCommand(maintableListSql, connection))
             {
                 sqlCommand.Parameters.Add(new SQLiteParameter("@TabName", tabname));
@@ -266,30 +266,30 @@ namespace BelvoNia
                     {
                         while (rdr.Read())
                         {
-                            string[] ss = new string[7];
+                            string[] row = new string[7];
                             // Columns 2 to 8 map to Name, IDname, pass, pass2, discription,
                             // webaddress and addDate; id and TabName are not returned. GetString
                             // throws on a NULL cell, which makes the whole call return null.
-                            ss[0] = rdr.GetString(2);
-                            ss[1] = rdr.GetString(3);
-                            ss[2] = rdr.GetString(4);
-                            ss[3] = rdr.GetString(5);
-                            ss[4] = rdr.GetString(6);
-                            ss[5] = rdr.GetString(7);
+                            row[0] = rdr.GetString(2);
+                            row[1] = rdr.GetString(3);
+                            row[2] = rdr.GetString(4);
+                            row[3] = rdr.GetString(5);
+                            row[4] = rdr.GetString(6);
+                            row[5] = rdr.GetString(7);
                             // Dates go out as "yyyy/MM/dd", the same format InsertDataMainTable
                             // parses back in.
-                            ss[6] = rdr.GetDateTime(8).ToString("yyyy/MM/dd");
-                            tabList.Add(ss);
+                            row[6] = rdr.GetDateTime(8).ToString("yyyy/MM/dd");
+                            maintableList.Add(row);
                         }
                     }
                     catch
                     {
-                        tabList = null;
+                        maintableList = null;
                     }
                 }
             }
             closeDB();
-            return tabList;
+            return maintableList;
         }
 
         public Boolean DeleteAllData(string dbfilename, string password)
